@@ -61,6 +61,8 @@ namespace Elvivex.PostProcess
             // on every resize; nothing in this class removes the handler, so it stays subscribed
             // after Dispose.
             this.postProcessEngine.onScreenSizeChanged += new PostProcessEngine.ScreenSizeChanged(ScreenSizeChangedCallBack);
+            // Registered so that the engine's Dispose disposes this post process.
+            this.postProcessEngine.AddPostProcess(this);
             name = effectAssetName;
             // Loading runs inside the base constructor, so a subclass's OnFinishedLoadingEffect
             // and any resize work it triggers run before the subclass constructor body and its

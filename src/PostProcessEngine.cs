@@ -332,6 +332,7 @@ namespace Elvivex.PostProcess
                     bpp.Dispose();
                 }
                 basePostProcessList.Clear();
+                screenRender.Dispose();
                 if ((resolvedBackBuffetTexture != null) && !resolvedBackBuffetTexture.IsDisposed)
                 {
                     resolvedBackBuffetTexture.Dispose();

@@ -69,7 +69,7 @@ namespace Elvivex.PostProcess.PostProcess
                     bloomFilter = value;
                     //Reset everything
                     ResetEffectTechniqueAndRenderingAction();
-                    // Offsets depend on the filter because BlurTwoDirections uses a 16-sample grid
+                    // Offsets depend on the filter because AverageBlur uses a 16-sample grid
                     // while the Gaussian filters use 5, 9 or 15 samples; the blur target size must
                     // already be set, or the texel sizes are 1/0 = infinity.
                     ResetSampleOffsetsAndSettingEffectValue(1 / (float)blurRenderTargetWidth, 1 / (float)blurRenderTargetHeight);
@@ -373,7 +373,7 @@ namespace Elvivex.PostProcess.PostProcess
         /// </summary>
         private void ResetEffectTechniqueAndRenderingAction()
         {
-            if (bloomFilter == BloomFilter.BlurTwoDirections)
+            if (bloomFilter == BloomFilter.AverageBlur)
             {
                 effectShader.CurrentTechnique = effectShader.Techniques["BloomSmartBlur"];
                 filterMethodAction = DoAverageBlur;
@@ -444,7 +444,7 @@ namespace Elvivex.PostProcess.PostProcess
         {
             int sampleCount = 0;
             Vector2[] sampleOffsets ;
-            if (bloomFilter == BloomFilter.BlurTwoDirections)
+            if (bloomFilter == BloomFilter.AverageBlur)
             {
                 sampleCount = SMARTBLUR_SAMPLECOUNT;
                 //The upper left of the input should be the first
@@ -487,7 +487,7 @@ namespace Elvivex.PostProcess.PostProcess
         private void ResetSampleWeightsAndSettingEffectValue()
         {
             int sampleCount = 0;
-            // Weights follow the Gaussian sample count even under BlurTwoDirections, so they stay
+            // Weights follow the Gaussian sample count even under AverageBlur, so they stay
             // valid for switching back.
             if (gaussianSampleCount == GaussianSampleCount.Five)
                 sampleCount = FIVE_GAUSSIAN_SAMPLECOUNT;

@@ -6,8 +6,8 @@ using Elvivex.PostProcess.Utilities;
 namespace Elvivex.PostProcess.PostProcess
 {
     /// <summary>
-    /// Post process that holds a distortion texture; each apply call only begins and ends its
-    /// effect and draws nothing.
+    /// Post process that moves each pixel of its input by the signed offset that the red and green
+    /// of DistortedFilterTexture hold.
     /// </summary>
     public class Distortion : BasePostProcess
     {
@@ -25,9 +25,16 @@ namespace Elvivex.PostProcess.PostProcess
 
         public override void ApplyPostProcessToRenderTarget(Texture2D processedTexture, RenderTarget2D targetRenderTarget)
         {
+            postProcessEngine.SetTargetTexture(processedTexture, 0);
+            postProcessEngine.SetTargetTexture(distortedFilterTexture, 1);
+            postProcessEngine.SetRenderTarget(0, targetRenderTarget);
             effectShader.Begin();
             EffectPassCollection effectPassCollection = effectShader.CurrentTechnique.Passes;
-         
+
+            effectPassCollection[0].Begin();
+            postProcessEngine.DrawFullScreenQuad();
+            effectPassCollection[0].End();
+
             effectShader.End();
         }
 

@@ -68,8 +68,8 @@ namespace Elvivex.PostProcess.PostProcess
 
         private GaussianSampleCount quality;
         /// <summary>
-        /// Changing quality also switches the shader technique and rebuilds the weights, because
-        /// the weight count must match the technique's sample count.
+        /// Changing quality also switches the shader technique and rebuilds the weights and the
+        /// offsets, because their count must match the technique's sample count.
         /// </summary>
         public GaussianSampleCount Quality
         {
@@ -93,22 +93,24 @@ namespace Elvivex.PostProcess.PostProcess
                     }
 
                     ResetSampleWeightsAndSettingEffectValue();
+                    RecomputeSamplesOffsetAndSettingEffectValue(offsetsWidth, offsetsHeight);
                 }
             }
         }
 
         RenderTargetHelper internalRenderTarget;
+        Int32 offsetsWidth, offsetsHeight;
 
         public GaussianBlur(PostProcessEngine postProcessEngine, Int32 renderTargetWidth, Int32 renderTargetHeight) :base(postProcessEngine, "PostProcess.Effect.GaussianBlur")
         {
-            // Set in the constructor because quality starts at 0, which equals no named member, so
-            // this assignment always counts as a change and loads the technique and weights.
-            Quality = GaussianSampleCount.Nine;
-
             // Offsets are recomputed whenever the screen size changes, but the intermediate target
             // obtained below keeps its original size.
             postProcessEngine.onScreenSizeChanged += new PostProcessEngine.ScreenSizeChanged(RecomputeSamplesOffsetAndSettingEffectValue);
             RecomputeSamplesOffsetAndSettingEffectValue(renderTargetWidth, renderTargetHeight);
+
+            // Set in the constructor because quality starts at 0, which equals no named member, so
+            // this assignment always counts as a change and loads the technique, weights and offsets.
+            Quality = GaussianSampleCount.Nine;
             internalRenderTarget = postProcessEngine.GetRenderTargetHelper(renderTargetWidth, renderTargetHeight);
 
         }
@@ -179,8 +181,9 @@ namespace Elvivex.PostProcess.PostProcess
         void RecomputeSamplesOffsetAndSettingEffectValue(Int32 renderTargetWidth, Int32 renderTargetHeight)
         {
 
-            // Uses the current quality, so after a quality change the offsets keep the old sample
-            // count until the next screen size change.
+            // Uses the current quality; the size is kept so a quality change can recompute them.
+            offsetsWidth = renderTargetWidth;
+            offsetsHeight = renderTargetHeight;
             Int32 sampleCount=0;
             if(quality==GaussianSampleCount.Five)
             {

@@ -170,6 +170,17 @@ namespace Elvivex.PostProcess.PostProcess
       downscale_RenderTargetHelper = new RenderTargetHelper(postProcessEngine,
         downScaleWidth, downScaleHeight, supportSurfaceFormat);
 
+      if (supportSceneRenderTarget != null)
+      {
+        supportSceneRenderTarget.Dispose();
+        supportSceneRenderTarget = null;
+      }
+      if (supportSceneDepthFormat != null)
+      {
+        supportSceneDepthFormat.Dispose();
+        supportSceneDepthFormat = null;
+      }
+
 
       // The two extra texels hold a one-pixel border around the quarter-size image; BrightPass
       // restricts drawing to the inside.
@@ -270,8 +281,8 @@ namespace Elvivex.PostProcess.PostProcess
       {
         GraphicsDevice MyGraphicsDevice = postProcessEngine.GraphicsDevice;
         PresentationParameters pp = MyGraphicsDevice.PresentationParameters;
-        // Created lazily at back-buffer size in the HDR format. It is not recreated here when the
-        // screen size changes.
+        // Created lazily at back-buffer size in the HDR format; a screen size change drops it, so
+        // the next call makes it at the new size.
         supportSceneRenderTarget = new RenderTarget2D(MyGraphicsDevice, pp.BackBufferWidth,
           pp.BackBufferHeight, 1, supportSurfaceFormat,
           MultiSampleType.None, 0, RenderTargetUsage.DiscardContents);
@@ -437,9 +448,8 @@ namespace Elvivex.PostProcess.PostProcess
       samplerStateCollection[1].MinFilter = TextureFilter.Point;//point filter
       samplerStateCollection[1].MagFilter = TextureFilter.Point;//point filter
 
-      // Both values are the width. The height of the bright-pass target is not used here.
       int sceneSize = brightpass_renderTargetHelper.Width;  //downscale target width
-      int sceneSize_prev = brightpass_renderTargetHelper.Width;  //downscale target width
+      int sceneSize_prev = brightpass_renderTargetHelper.Height;  //downscale target height
 
       //first pass and second pass
       downScalePass.Begin();
@@ -651,8 +661,8 @@ namespace Elvivex.PostProcess.PostProcess
         {
           for (int y = 0; y < 4; y++)
           {
-            // Offsets run from -0.5 to 2.5 texels of this target. Entries are indexed x * 4 + y.
-            this.downScaleOffsets[x * 4 + y] = new Vector2((x - 0.5f) * normTexelWidth, (y - 0.5f) * normTexelWidth);
+            // Offsets run from -1.5 to 1.5 texels of this target. Entries are indexed x * 4 + y.
+            this.downScaleOffsets[x * 4 + y] = new Vector2((x - 1.5f) * normTexelWidth, (y - 1.5f) * normTexelWidth);
           }
         }
       }

@@ -4,16 +4,19 @@ using Microsoft.Xna.Framework.Graphics;
 namespace Elvivex.PostProcess.PostProcess
 {
   /// <summary>
-  /// The class only loads its effect. It renders nothing itself.
+  /// Blurs its input by averaging a 4x4 grid of samples around each pixel.
   /// </summary>
   public class SmartBlur : BasePostProcess
   {
+    EffectParameter ep_sampleOffsets;
+
     /// <summary>
-    /// The size arguments are ignored; no offsets are computed at construction.
+    /// The size sets the texel spacing of the sample offsets.
     /// </summary>
     public SmartBlur(PostProcessEngine postProcessEngine, int renderTargetWidth, int renderTargetHeight)
       : base(postProcessEngine, "PostProcess.Effect.SmartBlur")
     {
+      ChangeRenderTargetSize(renderTargetWidth, renderTargetHeight);
     }
     public SmartBlur(PostProcessEngine postProcessEngine)
       : this(postProcessEngine, postProcessEngine.ScreenWidth, postProcessEngine.ScreenHeight)
@@ -22,6 +25,28 @@ namespace Elvivex.PostProcess.PostProcess
 
     protected override void OnFinishedLoadingEffect()
     {
+      ep_sampleOffsets = effectShader.Parameters["SampleOffsets"];
+    }
+
+    public override void ApplyPostProcessToRenderTarget(Texture2D processedTexture, RenderTarget2D targetRenderTarget)
+    {
+      postProcessEngine.SetTargetTexture(processedTexture, 0);
+      postProcessEngine.SetRenderTarget(0, targetRenderTarget);
+      effectShader.Begin();
+      EffectPassCollection effectPassCollection = effectShader.CurrentTechnique.Passes;
+      effectPassCollection[0].Begin();
+      postProcessEngine.DrawFullScreenQuad();
+      effectPassCollection[0].End();
+      effectShader.End();
+    }
+
+    public override void Dispose()
+    {
+      if (!disposed)
+      {
+        effectShader = null;
+        disposed = true;
+      }
     }
 
     public void ChangeRenderTargetSize(int renderTargetWidth,int renderTargetHeight)
@@ -31,7 +56,7 @@ namespace Elvivex.PostProcess.PostProcess
 
 
     /// <summary>
-    /// This fills a local array with a 4x4 grid of half-texel offsets, from -1.5 to 1.5 texels.
+    /// This fills a 4x4 grid of half-texel offsets, from -1.5 to 1.5 texels, and sends it to the effect.
     /// </summary>
     private void ResetSampleOffsetsAndSettingEffectValue(float normTexelRenderTargetWidth, float normTexelRenderTargetHeight)
     {
@@ -47,6 +72,7 @@ namespace Elvivex.PostProcess.PostProcess
           sampleIndex++;
         }
       }
+      ep_sampleOffsets.SetValue(vectorArray);
     }
   }
 }

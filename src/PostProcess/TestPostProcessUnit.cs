@@ -27,6 +27,7 @@ namespace Elvivex.PostProcess.PostProcess
             // The source texture must sit in sampler slot 0 before the pass begins, because the
             // shader reads from that slot.
             postProcessEngine.SetTargetTexture(processedTexture, 0);
+            postProcessEngine.SetRenderTarget(0, targetRenderTarget);
             effectShader.Begin();
             EffectPassCollection effectPassCollection = effectShader.CurrentTechnique.Passes;
             

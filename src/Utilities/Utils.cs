@@ -66,7 +66,7 @@ namespace Elvivex.PostProcess.Utilities
             // The normalising factor uses the deviation rather than its square, so it is not the
             // standard 1/sqrt(2*pi*sigma^2); after normalisation in the caller only the relative
             // shape matters.
-            return (float)(1.0 / Math.Sqrt(2.0 * Math.PI * gaussianStandardDeviation) * Math.Exp(-(n * n) / (2 * gaussianStandardDeviation * gaussianStandardDeviation)));
+            return (float)(1.0 / Math.Sqrt(2.0 * Math.PI * gaussianStandardDeviation) * Math.Exp(-(n * n) / (2d * gaussianStandardDeviation * gaussianStandardDeviation)));
         }
         /// <summary>
         /// The gaussianSampleOffset calculated here is centered count, we'll have to update the shader so that it
