@@ -27,17 +27,18 @@ namespace Elvivex.PostProcess.Tests
         }
 
         [Fact]
-        public void GaussianBlur_OfAGivenSize_KeepsItsOffsetsInStepWithQuality()
+        public void GaussianBlur_OfAGivenSize_KeepsItsTarget_AndRecomputesItsOffsetsOnAQualityChange()
         {
             PostProcessEngine engine = Host.Engine();
             GaussianBlur blur = new GaussianBlur(engine, 320, 240);
             Effect effect = Host.EffectOf(blur);
 
+            engine.GraphicsDevice.Reset(Host.Size(800, 600));
             blur.Quality = GaussianSampleCount.Fifteen;
 
             Assert.Equal("GaussianBlurFifteen", effect.CurrentTechnique.Name);
             Vector2[] expected = new Vector2[15];
-            Gaussian.CreateGaussianSampleOffset(1f / 320, 1f / 240, 15, expected);
+            Gaussian.CreateGaussianSampleOffset(1f / 800, 1f / 600, 15, expected);
             Vector2[] offsets = effect.Parameters["SampleOffsets"].GetValueVector2Array(15);
             for (int i = 0; i < 15; i++)
             {
