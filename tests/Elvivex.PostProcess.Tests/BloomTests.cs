@@ -45,11 +45,7 @@ namespace Elvivex.PostProcess.Tests
             Assert.Equal("BloomGaussianBlurFifteen", effect.CurrentTechnique.Name);
             Vector2[] expected = new Vector2[15];
             Gaussian.CreateGaussianSampleOffset(1f / 320, 1f / 180, 15, expected);
-            Vector2[] offsets = effect.Parameters["GaussianSampleOffsets"].GetValueVector2Array(15);
-            for (int i = 0; i < 15; i++)
-            {
-                Host.Close(expected[i], offsets[i]);
-            }
+            Host.Close(expected, effect.Parameters["GaussianSampleOffsets"].GetValueVector2Array(15));
             Assert.Equal(1.5f, effect.Parameters["GaussianSampleWeights"].GetValueSingleArray(15).Sum(), 5);
             Assert.True(effect.Parameters["GaussianSampleWeights"].GetValueSingleArray(15)[14] > 0);
 

@@ -39,11 +39,7 @@ namespace Elvivex.PostProcess.Tests
             Assert.Equal("GaussianBlurFifteen", effect.CurrentTechnique.Name);
             Vector2[] expected = new Vector2[15];
             Gaussian.CreateGaussianSampleOffset(1f / 800, 1f / 600, 15, expected);
-            Vector2[] offsets = effect.Parameters["SampleOffsets"].GetValueVector2Array(15);
-            for (int i = 0; i < 15; i++)
-            {
-                Host.Close(expected[i], offsets[i]);
-            }
+            Host.Close(expected, effect.Parameters["SampleOffsets"].GetValueVector2Array(15));
             Assert.True(effect.Parameters["SampleWeights"].GetValueSingleArray(15)[14] > 0);
             List<DrawRecord> draws = Host.Apply(engine, blur.ApplyPostProcessToBackBuffer);
             Assert.Equal("BlurHorizontal -> 320x240", Host.Describe(draws[0]));

@@ -68,5 +68,14 @@ namespace Elvivex.PostProcess.Tests
             Assert.Equal(expected.X, actual.X, 6);
             Assert.Equal(expected.Y, actual.Y, 6);
         }
+
+        public static void Close(Vector2[] expected, Vector2[] actual)
+        {
+            Assert.Equal(expected.Length, actual.Length);
+            for (int i = 0; i < expected.Length; i++)
+            {
+                Close(expected[i], actual[i]);
+            }
+        }
     }
 }
