@@ -58,8 +58,8 @@ namespace Elvivex.PostProcess
         {
             this.postProcessEngine = postProcessEngine;
             // Subscribing here means the engine keeps a reference to this instance and calls back
-            // on every resize; nothing in this class removes the handler, so it stays subscribed
-            // after Dispose.
+            // on every resize; nothing in this class removes the handler, so a subclass whose
+            // callback does work removes it in its own Dispose.
             this.postProcessEngine.onScreenSizeChanged += new PostProcessEngine.ScreenSizeChanged(ScreenSizeChangedCallBack);
             // Registered so that the engine's Dispose disposes this post process.
             this.postProcessEngine.AddPostProcess(this);

@@ -105,10 +105,11 @@ namespace Elvivex.PostProcess
 		{
 			// 以前に作成したRenderTargetがある場合はそれを破棄する
 			if ( renderTarget != null ) {
-				// Recreating releases the old target and depth buffer first, so a texture cached
-				// from the old target must not be used afterwards.
+				// Recreating releases the old target and depth buffer first, so the texture cached
+				// from the old target is marked stale and fetched anew from the new one.
 				renderTarget.Dispose();
 				renderTarget = null;
+				dirtyTexture = true;
 			}
 
 			// 以前に作成したRenderTargetのDepthStencilBufferがある場合はそれを破棄する

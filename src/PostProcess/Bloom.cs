@@ -297,9 +297,7 @@ namespace Elvivex.PostProcess.PostProcess
 
             #region Draw to target render target
             postProcessEngine.SetRenderTarget(0, targetRenderTarget);
-            // This composites from blur target 0, not the blurred result written to target 1
-            // above.
-            postProcessEngine.SetTargetTexture(blur_internalRenderTargets[0].Texture, 1);
+            postProcessEngine.SetTargetTexture(blur_internalRenderTargets[1].Texture, 1);
             passCollection[2].Begin();
             {
                 postProcessEngine.DrawFullScreenQuad();
@@ -360,6 +358,7 @@ namespace Elvivex.PostProcess.PostProcess
         {
             if (!disposed)
             {
+                postProcessEngine.onScreenSizeChanged -= new PostProcessEngine.ScreenSizeChanged(ScreenSizeChangedCallBack);
                 // References are only dropped, not disposed; the render targets and effect remain
                 // owned by the engine and its content manager.
                 effectShader = null;

@@ -103,9 +103,6 @@ namespace Elvivex.PostProcess.PostProcess
 
         public GaussianBlur(PostProcessEngine postProcessEngine, Int32 renderTargetWidth, Int32 renderTargetHeight) :base(postProcessEngine, "PostProcess.Effect.GaussianBlur")
         {
-            // Offsets are recomputed whenever the screen size changes, but the intermediate target
-            // obtained below keeps its original size.
-            postProcessEngine.onScreenSizeChanged += new PostProcessEngine.ScreenSizeChanged(RecomputeSamplesOffsetAndSettingEffectValue);
             RecomputeSamplesOffsetAndSettingEffectValue(renderTargetWidth, renderTargetHeight);
 
             // Set in the constructor because quality starts at 0, which equals no named member, so
@@ -116,6 +113,9 @@ namespace Elvivex.PostProcess.PostProcess
         }
         public GaussianBlur(PostProcessEngine postProcessEngine):this(postProcessEngine,postProcessEngine.ScreenWidth,postProcessEngine.ScreenHeight)
         {
+            // A blur of the screen's size follows it: on each resize its intermediate target and
+            // its offsets are taken at the new size. A blur of a given size keeps both.
+            postProcessEngine.onScreenSizeChanged += new PostProcessEngine.ScreenSizeChanged(RecomputeSamplesOffsetAndSettingEffectValue);
         }
 
         EffectParameter ep_sampleWeights;
@@ -163,6 +163,7 @@ namespace Elvivex.PostProcess.PostProcess
         {
             if(!disposed)
             {
+                postProcessEngine.onScreenSizeChanged -= new PostProcessEngine.ScreenSizeChanged(RecomputeSamplesOffsetAndSettingEffectValue);
                 effectShader = null;
                 internalRenderTarget = null;
                 
@@ -181,9 +182,11 @@ namespace Elvivex.PostProcess.PostProcess
         void RecomputeSamplesOffsetAndSettingEffectValue(Int32 renderTargetWidth, Int32 renderTargetHeight)
         {
 
-            // Uses the current quality; the size is kept so a quality change can recompute them.
+            // Uses the current quality; the size is kept so a quality change can recompute them,
+            // and the intermediate target is the pooled one of that size.
             offsetsWidth = renderTargetWidth;
             offsetsHeight = renderTargetHeight;
+            internalRenderTarget = postProcessEngine.GetRenderTargetHelper(renderTargetWidth, renderTargetHeight);
             Int32 sampleCount=0;
             if(quality==GaussianSampleCount.Five)
             {

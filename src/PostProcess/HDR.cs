@@ -584,10 +584,15 @@ namespace Elvivex.PostProcess.PostProcess
 
     public override void Dispose()
     {
-      // The disposed flag is never set here, so calling this a second time repeats the inner
-      // disposal.
       if (!disposed)
       {
+        postProcessEngine.onScreenSizeChanged -= new PostProcessEngine.ScreenSizeChanged(ScreenSizeChangedCallBack);
+        if (supportSceneRenderTarget != null)
+          supportSceneRenderTarget.Dispose();
+
+        if (supportSceneDepthFormat != null)
+          supportSceneDepthFormat.Dispose();
+
         if (downscale_RenderTargetHelper != null)
           downscale_RenderTargetHelper.Dispose();
 
@@ -615,6 +620,7 @@ namespace Elvivex.PostProcess.PostProcess
             }
           }
         }
+        disposed = true;
       }
     }
     /// <summary>

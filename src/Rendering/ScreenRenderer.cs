@@ -131,9 +131,7 @@ namespace Elvivex.PostProcess.Rendering
             float leftX = -1 + normTexelScreenCoordWidth;
             float rightX = 1 - normTexelScreenCoordWidth;
             float topY = 1 - normTexelScreenCoordHeight;
-            // Unlike topY, the bottom edge is moved down past -1 rather than inward, so the quad
-            // is shifted by one texel downward instead of inset symmetrically.
-            float bottomY = -1 - normTexelScreenCoordHeight;
+            float bottomY = -1 + normTexelScreenCoordHeight;
 
             float leftTexCoordX = normTexelCoordWidth;
             float rightTexCoordX = 1 - normTexelCoordWidth;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Elvivex.PostProcess.PostProcess;
 using Xunit;
@@ -62,6 +63,33 @@ namespace Elvivex.PostProcess.Tests
 
             Assert.True(unit.IsDisposed);
             Assert.True(declaration.IsDisposed);
+        }
+
+        [Fact]
+        public void PostProcesses_DisposedBeforeTheEngine_ReleaseTheirSceneTargets_AndNoLongerFollowTheScreen()
+        {
+            PostProcessEngine engine = Host.Engine();
+            HDR hdr = new HDR(engine);
+            RenderTarget2D scene = hdr.GetSupportRenderTarget();
+            DepthStencilBuffer depth = hdr.GetSupportDepthStencil();
+            BasePostProcess[] processes = { new GaussianBlur(engine), new Bloom(engine), hdr };
+            string[] offsetNames = { "SampleOffsets", "GaussianSampleOffsets", "GaussianSampleOffsets" };
+            EffectParameter[] offsets = new EffectParameter[3];
+            Vector2[][] before = new Vector2[3][];
+            for (int i = 0; i < 3; i++)
+            {
+                offsets[i] = Host.EffectOf(processes[i]).Parameters[offsetNames[i]];
+                before[i] = offsets[i].GetValueVector2Array(9);
+                processes[i].Dispose();
+            }
+
+            Assert.True(scene.IsDisposed);
+            Assert.True(depth.IsDisposed);
+            engine.GraphicsDevice.Reset(Host.Size(800, 600));
+            for (int i = 0; i < 3; i++)
+            {
+                Host.Close(before[i], offsets[i].GetValueVector2Array(9));
+            }
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace Elvivex.PostProcess.Tests
         }
 
         [Fact]
-        public void GaussianBlur_OfAGivenSize_KeepsItsTarget_AndRecomputesItsOffsetsOnAQualityChange()
+        public void GaussianBlur_OfAGivenSize_KeepsItsTargetAndOffsetsOnAResize_AndRecomputesThemOnAQualityChange()
         {
             PostProcessEngine engine = Host.Engine();
             GaussianBlur blur = new GaussianBlur(engine, 320, 240);
@@ -38,11 +38,23 @@ namespace Elvivex.PostProcess.Tests
 
             Assert.Equal("GaussianBlurFifteen", effect.CurrentTechnique.Name);
             Vector2[] expected = new Vector2[15];
-            Gaussian.CreateGaussianSampleOffset(1f / 800, 1f / 600, 15, expected);
+            Gaussian.CreateGaussianSampleOffset(1f / 320, 1f / 240, 15, expected);
             Host.Close(expected, effect.Parameters["SampleOffsets"].GetValueVector2Array(15));
             Assert.True(effect.Parameters["SampleWeights"].GetValueSingleArray(15)[14] > 0);
             List<DrawRecord> draws = Host.Apply(engine, blur.ApplyPostProcessToBackBuffer);
             Assert.Equal("BlurHorizontal -> 320x240", Host.Describe(draws[0]));
+        }
+
+        [Fact]
+        public void GaussianBlur_OfTheScreenSize_TakesItsTargetAndOffsetsAtTheNewSizeOnAResize()
+        {
+            PostProcessEngine engine = Host.Engine();
+            GaussianBlur blur = new GaussianBlur(engine);
+
+            engine.GraphicsDevice.Reset(Host.Size(800, 600));
+
+            Assert.Equal("BlurHorizontal -> 800x600", Host.Describe(Host.Apply(engine, blur.ApplyPostProcessToBackBuffer)[0]));
+            Host.Close(new Vector2(1.5f / 800, 1.5f / 600), Host.EffectOf(blur).Parameters["SampleOffsets"].GetValueVector2Array(9)[1]);
         }
 
         [Fact]
