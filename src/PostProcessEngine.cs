@@ -18,7 +18,7 @@ namespace Elvivex.PostProcess
         PostProcessServicesProvider servicesProvider;
 
    
-        ResolveTexture2D resolvedBackBuffetTexture;
+        ResolveTexture2D resolvedBackBufferTexture;
 
         bool disposed;
 
@@ -56,7 +56,7 @@ namespace Elvivex.PostProcess
             servicesProvider = new PostProcessServicesProvider();
             servicesProvider.AddServices(typeof(IGraphicsDeviceService), graphicService);
 
-            this.postProcesscontentManager = new PostProcessContentManager(servicesProvider);
+            this.postProcessContentManager = new PostProcessContentManager(servicesProvider);
 
 
             // Called once by hand with the device as sender so the first resolve texture and
@@ -85,14 +85,14 @@ namespace Elvivex.PostProcess
                     onScreenSizeChanged(screenWidth, screenHeight);
                 }
 
-                if ((resolvedBackBuffetTexture != null) && !resolvedBackBuffetTexture.IsDisposed)
+                if ((resolvedBackBufferTexture != null) && !resolvedBackBufferTexture.IsDisposed)
                 {
-                    resolvedBackBuffetTexture.Dispose();
-                    resolvedBackBuffetTexture = null;
+                    resolvedBackBufferTexture.Dispose();
+                    resolvedBackBufferTexture = null;
                 }
                 // The resolve texture must match the back buffer size exactly, or
                 // ResolveBackBuffer fails.
-                resolvedBackBuffetTexture = new ResolveTexture2D(graphicsDevice, screenWidth, screenHeight, 1, SurfaceFormat.Color);
+                resolvedBackBufferTexture = new ResolveTexture2D(graphicsDevice, screenWidth, screenHeight, 1, SurfaceFormat.Color);
 
                 oldScreenWidth = ScreenWidth;
                 oldScreenHeight = ScreenHeight;
@@ -115,9 +115,9 @@ namespace Elvivex.PostProcess
         /// </summary>
         internal Microsoft.Xna.Framework.Graphics.Texture2D GetBackBufferTexture(Int32 backBufferIndex)
         {
-            graphicsDevice.ResolveBackBuffer(resolvedBackBuffetTexture,backBufferIndex);
+            graphicsDevice.ResolveBackBuffer(resolvedBackBufferTexture,backBufferIndex);
 
-            return resolvedBackBuffetTexture;
+            return resolvedBackBufferTexture;
         }
 
         internal void SetTargetTexture(Microsoft.Xna.Framework.Graphics.Texture2D targetTexture, int renderTargetIndex)
@@ -277,9 +277,9 @@ namespace Elvivex.PostProcess
 
         internal PostProcessContentManager PostProcessContentManager
         {
-            get { return postProcesscontentManager; }
+            get { return postProcessContentManager; }
         }
-        PostProcessContentManager postProcesscontentManager;
+        PostProcessContentManager postProcessContentManager;
 
 
 
@@ -333,10 +333,10 @@ namespace Elvivex.PostProcess
                 }
                 basePostProcessList.Clear();
                 screenRender.Dispose();
-                if ((resolvedBackBuffetTexture != null) && !resolvedBackBuffetTexture.IsDisposed)
+                if ((resolvedBackBufferTexture != null) && !resolvedBackBufferTexture.IsDisposed)
                 {
-                    resolvedBackBuffetTexture.Dispose();
-                    resolvedBackBuffetTexture = null;
+                    resolvedBackBufferTexture.Dispose();
+                    resolvedBackBufferTexture = null;
                 }
                 
                 foreach (RenderTargetHelper rth in renderTargetHelperList)

@@ -19,7 +19,7 @@ namespace Elvivex.PostProcess.PostProcess
         private EffectParameter ep_gaussianSampleWeights;
         private EffectParameter ep_gaussianSampleOffsets;
         private EffectParameter ep_downScaleSampleOffsets;
-        private EffectParameter ep_brightPassThreshHold;
+        private EffectParameter ep_brightPassThreshold;
         private EffectParameter ep_brightPassOffsets;
         private EffectParameter ep_bloomIntensity;
         private Texture2D originalTexture;
@@ -52,7 +52,7 @@ namespace Elvivex.PostProcess.PostProcess
                     // The equality test compares the raw value before clamping, so setting 2.0
                     // twice stores 1.0 and then writes it to the shader again on the second call.
                     brightPassThreshold = MathHelper.Clamp(value, 0.0f, 1.0f);
-                    ep_brightPassThreshHold.SetValue(brightPassThreshold);
+                    ep_brightPassThreshold.SetValue(brightPassThreshold);
                 }
             }
         }
@@ -189,10 +189,10 @@ namespace Elvivex.PostProcess.PostProcess
             blur_internalRenderTargets = postProcessEngine.GetRenderTargetHelper(blurRenderTargetWidth, blurRenderTargetHeight, 2);
 
             //Create 1/2 render target
-            float fourthScaleDivider = 2;
+            float halfScaleDivider = 2;
             // Dividing by 2, 1280x720 gives a 640x360 bright-pass target.
-            brightpassRenderTargetWidth = Utils.ScaleCropScreen(screenWidth, fourthScaleDivider);
-            brightpassRenderTargetHeight = Utils.ScaleCropScreen(screenHeight, fourthScaleDivider);
+            brightpassRenderTargetWidth = Utils.ScaleCropScreen(screenWidth, halfScaleDivider);
+            brightpassRenderTargetHeight = Utils.ScaleCropScreen(screenHeight, halfScaleDivider);
             brightpass_internalRenderTarget = postProcessEngine.GetRenderTargetHelper(brightpassRenderTargetWidth, brightpassRenderTargetHeight);
 
             //Reset the sample offsets based on the blur render target width and height and Set the Effect value.
@@ -212,7 +212,7 @@ namespace Elvivex.PostProcess.PostProcess
             //Get EffectParameters
             ep_gaussianSampleWeights = effectShader.Parameters["GaussianSampleWeights"];
             ep_gaussianSampleOffsets = effectShader.Parameters["GaussianSampleOffsets"];
-            ep_brightPassThreshHold = effectShader.Parameters["BrightPassThreshold"];
+            ep_brightPassThreshold = effectShader.Parameters["BrightPassThreshold"];
             ep_brightPassOffsets = effectShader.Parameters["BrightPassOffsets"];
             ep_bloomIntensity = effectShader.Parameters["BloomIntensity"];
             ep_downScaleSampleOffsets = effectShader.Parameters["DownScaleSampleOffsets"];

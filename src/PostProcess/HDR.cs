@@ -130,7 +130,7 @@ namespace Elvivex.PostProcess.PostProcess
       }
     }
     RenderTarget2D supportSceneRenderTarget;
-    DepthStencilBuffer supportSceneDepthFormat;
+    DepthStencilBuffer supportSceneDepthStencil;
     public HDR(PostProcessEngine postProcessEngine)
       : base(postProcessEngine, "PostProcess.Effect.HDR")
     {
@@ -175,10 +175,10 @@ namespace Elvivex.PostProcess.PostProcess
         supportSceneRenderTarget.Dispose();
         supportSceneRenderTarget = null;
       }
-      if (supportSceneDepthFormat != null)
+      if (supportSceneDepthStencil != null)
       {
-        supportSceneDepthFormat.Dispose();
-        supportSceneDepthFormat = null;
+        supportSceneDepthStencil.Dispose();
+        supportSceneDepthStencil = null;
       }
 
 
@@ -279,11 +279,11 @@ namespace Elvivex.PostProcess.PostProcess
     {
       if (supportSceneRenderTarget == null)
       {
-        GraphicsDevice MyGraphicsDevice = postProcessEngine.GraphicsDevice;
-        PresentationParameters pp = MyGraphicsDevice.PresentationParameters;
+        GraphicsDevice graphicsDevice = postProcessEngine.GraphicsDevice;
+        PresentationParameters pp = graphicsDevice.PresentationParameters;
         // Created lazily at back-buffer size in the HDR format; a screen size change drops it, so
         // the next call makes it at the new size.
-        supportSceneRenderTarget = new RenderTarget2D(MyGraphicsDevice, pp.BackBufferWidth,
+        supportSceneRenderTarget = new RenderTarget2D(graphicsDevice, pp.BackBufferWidth,
           pp.BackBufferHeight, 1, supportSurfaceFormat,
           MultiSampleType.None, 0, RenderTargetUsage.DiscardContents);
       }
@@ -292,14 +292,14 @@ namespace Elvivex.PostProcess.PostProcess
 
     public DepthStencilBuffer GetSupportDepthStencil()
     {
-      if (supportSceneDepthFormat == null)
+      if (supportSceneDepthStencil == null)
       {
-        GraphicsDevice MyGraphicsDevice = postProcessEngine.GraphicsDevice;
-        PresentationParameters pp = MyGraphicsDevice.PresentationParameters;
-        supportSceneDepthFormat = new DepthStencilBuffer(MyGraphicsDevice, pp.BackBufferWidth,
+        GraphicsDevice graphicsDevice = postProcessEngine.GraphicsDevice;
+        PresentationParameters pp = graphicsDevice.PresentationParameters;
+        supportSceneDepthStencil = new DepthStencilBuffer(graphicsDevice, pp.BackBufferWidth,
           pp.BackBufferHeight, DepthFormat.Depth24Stencil8, MultiSampleType.None, 0);
       }
-      return supportSceneDepthFormat;
+      return supportSceneDepthStencil;
     }
 
     public override void ApplyPostProcessToRenderTarget(Texture2D processedTexture, RenderTarget2D targetRenderTarget)
@@ -440,7 +440,7 @@ namespace Elvivex.PostProcess.PostProcess
       pass.End();
       postProcessEngine.DrawBoundaryEnable = false;
     }
-    private void GaussianBlur(EffectPass downScalePass, EffectPass HorizontalPass,
+    private void GaussianBlur(EffectPass downScalePass, EffectPass horizontalPass,
       EffectPass verticalPass, SamplerStateCollection samplerStateCollection)
     {
       samplerStateCollection[0].MinFilter = TextureFilter.Point;//point filter
@@ -448,8 +448,8 @@ namespace Elvivex.PostProcess.PostProcess
       samplerStateCollection[1].MinFilter = TextureFilter.Point;//point filter
       samplerStateCollection[1].MagFilter = TextureFilter.Point;//point filter
 
-      int sceneSize = brightpass_renderTargetHelper.Width;  //downscale target width
-      int sceneSize_prev = brightpass_renderTargetHelper.Height;  //downscale target height
+      int sceneWidth = brightpass_renderTargetHelper.Width;  //downscale target width
+      int sceneHeight = brightpass_renderTargetHelper.Height;  //downscale target height
 
       //first pass and second pass
       downScalePass.Begin();
@@ -458,7 +458,7 @@ namespace Elvivex.PostProcess.PostProcess
       postProcessEngine.SetTargetTexture(brightpass_renderTargetHelper.Texture, 1);
       postProcessEngine.DrawBoundaryEnable = false;
       postProcessEngine.DrawBoundary = new Rectangle(1, 1, blurRenderTargetWidth - 2, blurRenderTargetHeight - 2);
-      postProcessEngine.DrawOnePixelBorderTexture(sceneSize, sceneSize_prev);
+      postProcessEngine.DrawOnePixelBorderTexture(sceneWidth, sceneHeight);
       blur_renderTargetHelper[0].End();
       downScalePass.End();
 
@@ -470,7 +470,7 @@ namespace Elvivex.PostProcess.PostProcess
 
       ////third pass and fourth pass
       //run blurpass (horizontal)
-      HorizontalPass.Begin();
+      horizontalPass.Begin();
       // The two blur targets ping-pong: 0 to 1 horizontally, then 1 back to 0 vertically. The
       // result ends in target 0.
       blur_renderTargetHelper[1].Begin(0);
@@ -478,7 +478,7 @@ namespace Elvivex.PostProcess.PostProcess
       postProcessEngine.SetTargetTexture(blur_renderTargetHelper[0].Texture, 1);
       postProcessEngine.DrawOnePixelBorderTexture(blurRenderTargetWidth, blurRenderTargetHeight);
       blur_renderTargetHelper[1].End();
-      HorizontalPass.End();
+      horizontalPass.End();
 
       //fifth and sixth pass
       //run blurpass (vertical)
@@ -590,8 +590,8 @@ namespace Elvivex.PostProcess.PostProcess
         if (supportSceneRenderTarget != null)
           supportSceneRenderTarget.Dispose();
 
-        if (supportSceneDepthFormat != null)
-          supportSceneDepthFormat.Dispose();
+        if (supportSceneDepthStencil != null)
+          supportSceneDepthStencil.Dispose();
 
         if (downscale_RenderTargetHelper != null)
           downscale_RenderTargetHelper.Dispose();
