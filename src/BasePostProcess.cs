@@ -139,9 +139,7 @@ namespace Elvivex.PostProcess
         /// <param name="processedTexture">Texture to be applied to this post process.</param>
         public void ApplyPostProcessToBackBuffer(Texture2D processedTexture)
         {
-            // The cast picks the abstract (Texture2D, RenderTarget2D) overload; a bare null would
-            // be ambiguous between the RenderTarget2D and Texture2D overloads.
-            ApplyPostProcessToRenderTarget(processedTexture, (RenderTarget2D)null);
+            ApplyPostProcessToRenderTarget(processedTexture, null);
         }
         /// <summary>
         /// Apply the PostProcess effect to the back buffer
@@ -150,14 +148,14 @@ namespace Elvivex.PostProcess
         public void ApplyPostProcessToBackBuffer(int backBufferIndex)
         {
             postProcessEngine.SetRenderTarget(0, null);
-            ApplyPostProcessToRenderTarget(postProcessEngine.GetBackBufferTexture(backBufferIndex), (RenderTarget2D)null);
+            ApplyPostProcessToRenderTarget(postProcessEngine.GetBackBufferTexture(backBufferIndex), null);
         }
         /// <summary>
         /// Apply the PostProcess effect to the back buffer
         /// </summary>
         public void ApplyPostProcessToBackBuffer()
         {
-            ApplyPostProcessToRenderTarget(0, (RenderTarget2D)null);
+            ApplyPostProcessToRenderTarget(0, null);
         }
         /// <summary>
         /// Apply the PostProcess effect to the back buffer
@@ -166,7 +164,7 @@ namespace Elvivex.PostProcess
         public void ApplyPostProcessToBackBuffer(RenderTarget2D processedRendertarget)
         {
             postProcessEngine.SetRenderTarget(0, null);
-            ApplyPostProcessToRenderTarget(processedRendertarget.GetTexture(), (RenderTarget2D)null);
+            ApplyPostProcessToRenderTarget(processedRendertarget.GetTexture(), null);
         }
 
         /// <summary>

@@ -247,7 +247,7 @@ namespace Elvivex.PostProcess
         public void ResetToBackBuffer(int renderTargetIndex)
         {
             // Passing null as the target sends later drawing back to the back buffer.
-            graphicsDevice.SetRenderTarget(renderTargetIndex, (RenderTarget2D)null);
+            graphicsDevice.SetRenderTarget(renderTargetIndex, null);
 
         }
 

@@ -455,8 +455,8 @@ namespace Elvivex.PostProcess.PostProcess
                 {
                     for (int j = -2; j < 2; j++)
                     {
-                        sampleOffsets[counter].X = ((float)i + 0.5f) * normTexelRenderTargetWidth;
-                        sampleOffsets[counter].Y = ((float)j + 0.5f) * normTexelRenderTargetHeight;
+                        sampleOffsets[counter].X = (i + 0.5f) * normTexelRenderTargetWidth;
+                        sampleOffsets[counter].Y = (j + 0.5f) * normTexelRenderTargetHeight;
                         counter++;
                     }
                 }

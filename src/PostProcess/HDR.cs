@@ -661,7 +661,7 @@ namespace Elvivex.PostProcess.PostProcess
         this.renderTargetHelper = new RenderTargetHelper(postProcessEngine,
           size, size, surfaceFormat);
         //compute 16 texture coordinate
-        float normTexelWidth = 1f / (float)(size);
+        float normTexelWidth = 1f / size;
         this.downScaleOffsets = new Vector2[16];
         for (int x = 0; x < 4; x++)
         {
