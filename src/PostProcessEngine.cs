@@ -150,11 +150,9 @@ namespace Elvivex.PostProcess
             }
             for (; i < neededRenderTargetCount; i++)
             {
-                {
-                    RenderTargetHelper rth = new RenderTargetHelper(this, renderTargetWidth, renderTargetHeight);
-                    renderTargetHelperList.Add(rth);
-                    neededRenderTargetHelper[i] = rth;
-                }
+                RenderTargetHelper rth = new RenderTargetHelper(this, renderTargetWidth, renderTargetHeight);
+                renderTargetHelperList.Add(rth);
+                neededRenderTargetHelper[i] = rth;
             }
             return neededRenderTargetHelper;
 
@@ -182,14 +180,11 @@ namespace Elvivex.PostProcess
             {
                 if (rth.IsSizeMatched(renderTargetWidth, renderTargetHeight))
                 {
-                    renderTargetHelper = rth;
-                    return renderTargetHelper;
+                    return rth;
                 }
             }
-            {
-                renderTargetHelper = new RenderTargetHelper(this, renderTargetWidth, renderTargetHeight);
-                renderTargetHelperList.Add(renderTargetHelper);
-            }
+            renderTargetHelper = new RenderTargetHelper(this, renderTargetWidth, renderTargetHeight);
+            renderTargetHelperList.Add(renderTargetHelper);
             return renderTargetHelper;
 
         }
@@ -219,7 +214,6 @@ namespace Elvivex.PostProcess
             {
                 throw new ApplicationException("you do not call BeginPostProcess before call drawing");
             }
-            onDrawing = true;
             screenRender.DrawFullScreen();
         }
         
@@ -229,7 +223,6 @@ namespace Elvivex.PostProcess
             {
                 throw new ApplicationException("you do not call BeginPostProcess before call drawing");
             }
-            onDrawing = true;
             screenRender.DrawOnePixelBorderTexture(sourceTextureWidth, sourceTextureHeight);
         }
 

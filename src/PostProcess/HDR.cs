@@ -416,7 +416,6 @@ namespace Elvivex.PostProcess.PostProcess
       postProcessEngine.DrawFullScreenQuad();
       finalLuminancePass.End();
       luminance_renderTargetHelper[i].renderTargetHelper.End();
-      ;
       postProcessEngine.SetRenderTarget(0, null);
       // The 1x1 average luminance stays in slot 2 for the bright pass and the final combine.
       postProcessEngine.SetTargetTexture(luminance_renderTargetHelper[i].renderTargetHelper.Texture, 2);
@@ -646,12 +645,6 @@ namespace Elvivex.PostProcess.PostProcess
           {
             surfaceFormat = SurfaceFormat.Rgba64;
           }
-          else if (adapter.CheckDeviceFormat(DeviceType.Hardware, format, TextureUsage.None,
-            QueryUsages.Filter, ResourceType.Texture2D, SurfaceFormat.Rgba64))
-          { surfaceFormat = SurfaceFormat.Rgba64; }
-          else if (adapter.CheckDeviceFormat(DeviceType.Hardware, format, TextureUsage.None,
-            QueryUsages.Filter, ResourceType.Texture2D, SurfaceFormat.Rgba64))
-          { surfaceFormat = SurfaceFormat.Rgba64; }
           else { surfaceFormat = SurfaceFormat.Color; }
         }
         else
